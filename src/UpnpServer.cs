@@ -35,7 +35,7 @@ namespace JaltaLin
     }
 
     /// <summary>
-    /// Reads from HKEY_CURRENT_USER. Every exception is swallowed, so a missing subkey or value, or
+    /// Reads from HKEY_LOCAL_MACHINE. Every exception is swallowed, so a missing subkey or value, or
     /// any other failure, returns "".
     /// </summary>
     public static String ReadLocalMachineReg(string SubKeyPath, string keyName)
@@ -43,7 +43,7 @@ namespace JaltaLin
       String rtValue = "";
       try
       {
-        RegistryKey RK = Registry.CurrentUser;
+        RegistryKey RK = Registry.LocalMachine;
         RegistryKey SK = RK.OpenSubKey(SubKeyPath);
         rtValue = SK.GetValue(keyName).ToString();
         SK.Close();
@@ -366,7 +366,15 @@ namespace JaltaLin
 
       // The path is built from the process name plus ".exe" in the base directory. It matches the
       // image only while the file name equals the process name.
-      AuthorizeApplication(Process.GetCurrentProcess().ProcessName, AppDomain.CurrentDomain.BaseDirectory + Process.GetCurrentProcess().ProcessName + ".exe", NET_FW_SCOPE_.NET_FW_SCOPE_ALL, NET_FW_IP_VERSION_.NET_FW_IP_VERSION_ANY);
+      try
+      {
+        AuthorizeApplication(Process.GetCurrentProcess().ProcessName, AppDomain.CurrentDomain.BaseDirectory + Process.GetCurrentProcess().ProcessName + ".exe", NET_FW_SCOPE_.NET_FW_SCOPE_ALL, NET_FW_IP_VERSION_.NET_FW_IP_VERSION_ANY);
+      }
+      catch (Exception e)
+      {
+        // As in the installer, a firewall failure never stops the service; it is only logged.
+        eventLog1.WriteEntry(e.ToString(), EventLogEntryType.Error);
+      }
 
       OperatingSystem os = Environment.OSVersion;
       // The key is looked up in the 64-bit view first, then the 32-bit view. If neither opens, it
@@ -425,7 +433,8 @@ namespace JaltaLin
       StreamWriter1.WriteLine("Host Name: " + hostName);
       StreamWriter1.Close();
 
-      // After OnStart returns, the socket is reachable only through the listener thread's closure.
+      // After OnStart returns, the socket is reachable only through the listener's and the
+      // announcer's closures.
       Socket Socket1 = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
       EndPoint multicastEp = new IPEndPoint(multicastAddress, multicastPort);
       EndPoint localEp = new IPEndPoint(IPAddress.Any, multicastPort);
@@ -544,7 +553,11 @@ namespace JaltaLin
         }
       });
 
+      // Background threads, so that they do not keep the process alive once the host is done.
+      Thread1.IsBackground = true;
+      Thread2.IsBackground = true;
       Thread1.Start();
+      Thread2.Start();
       timer1.Interval = 60000;
       timer1.Start();
     }
