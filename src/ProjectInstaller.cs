@@ -13,9 +13,9 @@ namespace JaltaLin
     public ProjectInstaller()
     {
       InitializeComponent();
-      // Called from the constructor, so the firewall exception is added whenever this installer
-      // object is created.
-      SetupWindowsFirewall();
+      // The firewall exceptions are added after an installation only, not on uninstall or rollback,
+      // which create this installer object too.
+      this.AfterInstall += (sender, e) => SetupWindowsFirewall();
     }
 
     private void SetupWindowsFirewall()

@@ -31,7 +31,7 @@ namespace JaltaLin
         System.Diagnostics.EventLog.CreateEventSource(
             "TordavoSmartClinetUpnpServer", "UpnpServer");
       }
-      eventLog1.Source = "Application";
+      eventLog1.Source = "TordavoSmartClinetUpnpServer";
     }
 
     /// <summary>
@@ -405,15 +405,15 @@ namespace JaltaLin
         }
       }
 
-      // SelectedHost must exist. A missing value makes GetValue return null, the ToString call
-      // throws, and start fails.
-      string SelectedIP = keyWow6432Node.GetValue("SelectedHost").ToString();
+      // Until the client writes SelectedHost (the key may just have been created), it reads as ""
+      // and the first IPv4 address is announced.
+      string SelectedIP = keyWow6432Node.GetValue("SelectedHost", "").ToString();
       string hostName = GetIPv4Address();
       if (hostName == string.Empty)
       {
         hostName = Dns.GetHostName();
       }
-      else
+      else if (SelectedIP != string.Empty)
       {
         hostName = SelectedIP;
       }

@@ -40,15 +40,15 @@ namespace JaltaLin.Tests
     }
 
     [Fact]
-    public void FailsToStartWithoutSelectedHost()
+    public void StartsBeforeSelectedHostIsWritten()
     {
       using (var folders = new ServiceFolders())
       {
-        Process service = folders.Start(null);
+        folders.Start(null);
 
-        Assert.True(service.WaitForExit((int)StartTime.TotalMilliseconds));
-        Assert.NotEqual(0, service.ExitCode);
-        Assert.Null(ServiceFolders.Discover(ServiceFolders.MSearch, Silence));
+        string reply = ServiceFolders.Discover(ServiceFolders.MSearch, StartTime);
+        Assert.NotNull(reply);
+        Assert.DoesNotContain("LOCATION: http:///", reply);
       }
     }
 
