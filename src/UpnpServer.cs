@@ -65,15 +65,15 @@ namespace JaltaLin
         if (sOsname.Contains("XP"))
         {
           Type objFwAuthorizedApplication = Type.GetTypeFromProgID("HNetCfg.FwAuthorizedApplication");
-          NetFwTypeLib.INetFwAuthorizedApplication objNetFwAuthorizedApplicatioin = (NetFwTypeLib.INetFwAuthorizedApplication)System.Activator.CreateInstance(objFwAuthorizedApplication);
-          objNetFwAuthorizedApplicatioin.Name = sApplicationName;
-          objNetFwAuthorizedApplicatioin.ProcessImageFileName = sProcessImageFileName;
-          objNetFwAuthorizedApplicatioin.Enabled = true;
+          NetFwTypeLib.INetFwAuthorizedApplication objNetFwAuthorizedApplication = (NetFwTypeLib.INetFwAuthorizedApplication)System.Activator.CreateInstance(objFwAuthorizedApplication);
+          objNetFwAuthorizedApplication.Name = sApplicationName;
+          objNetFwAuthorizedApplication.ProcessImageFileName = sProcessImageFileName;
+          objNetFwAuthorizedApplication.Enabled = true;
 
           Type objFwMgr = Type.GetTypeFromProgID("HNetCfg.FwMgr");
           NetFwTypeLib.INetFwMgr objFwpMgr = (NetFwTypeLib.INetFwMgr)System.Activator.CreateInstance(objFwMgr);
           //Add Authorize Application
-          objFwpMgr.LocalPolicy.CurrentProfile.AuthorizedApplications.Add(objNetFwAuthorizedApplicatioin);
+          objFwpMgr.LocalPolicy.CurrentProfile.AuthorizedApplications.Add(objNetFwAuthorizedApplication);
         }
         else
         {
@@ -137,16 +137,16 @@ namespace JaltaLin
     {
       // Create the type from prog id
       Type objFwAuthorizedApplication = Type.GetTypeFromProgID("HNetCfg.FwAuthorizedApplication", false);
-      NetFwTypeLib.INetFwAuthorizedApplication objNetFwAuthorizedApplicatioin = (NetFwTypeLib.INetFwAuthorizedApplication)System.Activator.CreateInstance(objFwAuthorizedApplication);
-      objNetFwAuthorizedApplicatioin.Name = title;
-      objNetFwAuthorizedApplicatioin.Enabled = true;
-      objNetFwAuthorizedApplicatioin.ProcessImageFileName = applicationPath;
-      objNetFwAuthorizedApplicatioin.Scope = scope;
-      objNetFwAuthorizedApplicatioin.IpVersion = ipVersion;
+      NetFwTypeLib.INetFwAuthorizedApplication objNetFwAuthorizedApplication = (NetFwTypeLib.INetFwAuthorizedApplication)System.Activator.CreateInstance(objFwAuthorizedApplication);
+      objNetFwAuthorizedApplication.Name = title;
+      objNetFwAuthorizedApplication.Enabled = true;
+      objNetFwAuthorizedApplication.ProcessImageFileName = applicationPath;
+      objNetFwAuthorizedApplication.Scope = scope;
+      objNetFwAuthorizedApplication.IpVersion = ipVersion;
       // Get the type for the firewall manager
       Type objFwMgr = Type.GetTypeFromProgID("HNetCfg.FwMgr", false);
       NetFwTypeLib.INetFwMgr objFwpMgr = (NetFwTypeLib.INetFwMgr)System.Activator.CreateInstance(objFwMgr);
-      objFwpMgr.LocalPolicy.CurrentProfile.AuthorizedApplications.Add(objNetFwAuthorizedApplicatioin);
+      objFwpMgr.LocalPolicy.CurrentProfile.AuthorizedApplications.Add(objNetFwAuthorizedApplication);
 
       return true;
     }
@@ -176,7 +176,7 @@ namespace JaltaLin
 
       string sCurrentDirectory = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
       string sLogFileName = "JaltaLin.log";
-      StreamWriter StreamWriter1 = null;
+      StreamWriter logWriter = null;
 
       // Delete Log File
       bool sFilesExists = File.Exists(sCurrentDirectory + @"\" + sLogFileName);
@@ -200,38 +200,38 @@ namespace JaltaLin
         new Thread(() =>
         {
           // Listening for responding discovery of Client
-          byte[] shutdown = Encoding.UTF8.GetBytes("");
-          string sRec = "";
-          sRec += @"HTTP/1.1 200 OK" + "\r\n";
-          sRec += @"CACHE-CONTROL: max-age=100" + "\r\n";
-          sRec += @"HOST: " + multicastEp + "\r\n";
-          sRec += @"ST: urn:schemas-upnp-org:device:rdcman:4" + "\r\n";
-          sRec += @"USN: uuid:AST3200.1.0::urn:schemas-upnp-org:device:rdcman:4" + "\r\n";
+          byte[] response = Encoding.UTF8.GetBytes("");
+          string sResponse = "";
+          sResponse += @"HTTP/1.1 200 OK" + "\r\n";
+          sResponse += @"CACHE-CONTROL: max-age=100" + "\r\n";
+          sResponse += @"HOST: " + multicastEp + "\r\n";
+          sResponse += @"ST: urn:schemas-upnp-org:device:rdcman:4" + "\r\n";
+          sResponse += @"USN: uuid:AST3200.1.0::urn:schemas-upnp-org:device:rdcman:4" + "\r\n";
 
-          sRec += @"SERVER: " + os.Platform + @"/" + os.Version.ToString() + @", UPnP/1.0 " + "\r\n";
-          sRec += @"DeviceId: uuid:AST3200.1.0" + "\r\n";
-          sRec += @"DeviceType: urn:schemas-upnp-org:device:rdcman:4" + "\r\n";
-          sRec += @"ServiceType:" + "\r\n";
-          sRec += @"ServiceVer:" + "\r\n";
+          sResponse += @"SERVER: " + os.Platform + @"/" + os.Version.ToString() + @", UPnP/1.0 " + "\r\n";
+          sResponse += @"DeviceId: uuid:AST3200.1.0" + "\r\n";
+          sResponse += @"DeviceType: urn:schemas-upnp-org:device:rdcman:4" + "\r\n";
+          sResponse += @"ServiceType:" + "\r\n";
+          sResponse += @"ServiceVer:" + "\r\n";
 
-          sRec += @"LOCATION: http://" + hostName + "/ssdp/manager.xml" + "\r\n";
+          sResponse += @"LOCATION: http://" + hostName + "/ssdp/manager.xml" + "\r\n";
 
-          sRec += "OS: " + os.Platform + @"/" + os.Version.ToString() + @", UPnP/1.0, Portable SDK for UPnP devices/1.6.20" + "\r\n";
-          sRec += @"EXT:" + "\r\n";
+          sResponse += "OS: " + os.Platform + @"/" + os.Version.ToString() + @", UPnP/1.0, Portable SDK for UPnP devices/1.6.20" + "\r\n";
+          sResponse += @"EXT:" + "\r\n";
 
           // The empty line ends the header block. Without it, the message has no end of headers.
-          sRec += "\r\n";          // OK hearder mark
+          sResponse += "\r\n";          // OK hearder mark
 
           // The response never changes, so it is built once, outside the receive loop.
-          shutdown = Encoding.UTF8.GetBytes(sRec);
+          response = Encoding.UTF8.GetBytes(sResponse);
           int i = 0;
           while (true)
           {
             // The log is opened and closed around each packet, so the file is not held open while
             // ReceiveFrom blocks.
-            StreamWriter1 = new StreamWriter(sCurrentDirectory + @"\" + sLogFileName, true);
-            StreamWriter1.WriteLine("--- Listening {0} ... {1}\r\n", i.ToString(), System.DateTime.Now.ToString("s"));
-            StreamWriter1.Close();
+            logWriter = new StreamWriter(sCurrentDirectory + @"\" + sLogFileName, true);
+            logWriter.WriteLine("--- Listening {0} ... {1}\r\n", i.ToString(), System.DateTime.Now.ToString("s"));
+            logWriter.Close();
 
             // A fresh zeroed buffer lets TrimEnd('\0') cut the unused tail. For example, a
             // 120-byte request leaves 7880 zero bytes that decode to trailing '\0' characters.
@@ -251,19 +251,19 @@ namespace JaltaLin
             {
               if (!localEp.ToString().StartsWith("127.0.0.1:"))
               {
-                StreamWriter1 = new StreamWriter(sCurrentDirectory + @"\" + sLogFileName, true);
-                StreamWriter1.WriteLine(System.DateTime.Now.ToString("s"));
-                StreamWriter1.WriteLine("[RECV] Discover From IP: {0}", localEp.ToString());
-                StreamWriter1.WriteLine(System.DateTime.Now.ToString("s"));
-                StreamWriter1.WriteLine("[RECV] String :\r\n{0}\r\n", sReq);
+                logWriter = new StreamWriter(sCurrentDirectory + @"\" + sLogFileName, true);
+                logWriter.WriteLine(System.DateTime.Now.ToString("s"));
+                logWriter.WriteLine("[RECV] Discover From IP: {0}", localEp.ToString());
+                logWriter.WriteLine(System.DateTime.Now.ToString("s"));
+                logWriter.WriteLine("[RECV] String :\r\n{0}\r\n", sReq);
 
-                StreamWriter1.WriteLine(System.DateTime.Now.ToString("s"));
-                StreamWriter1.WriteLine("[SEND] Response To Unicast IP: {0}", localEp.ToString());
+                logWriter.WriteLine(System.DateTime.Now.ToString("s"));
+                logWriter.WriteLine("[SEND] Response To Unicast IP: {0}", localEp.ToString());
                 // The reply goes unicast to the requester from the bound socket, so its source
                 // port is the multicast port.
-                int sentBytes = socket.SendTo(shutdown, 0, shutdown.Length, SocketFlags.None, localEp);
-                StreamWriter1.WriteLine("[SEND] Response String:\r\n{0}\r\n", System.Text.Encoding.UTF8.GetString(shutdown));
-                StreamWriter1.Close();
+                int sentBytes = socket.SendTo(response, 0, response.Length, SocketFlags.None, localEp);
+                logWriter.WriteLine("[SEND] Response String:\r\n{0}\r\n", System.Text.Encoding.UTF8.GetString(response));
+                logWriter.Close();
               }
             }
 
@@ -428,52 +428,52 @@ namespace JaltaLin
         File.Delete(sCurrentDirectory + @"\" + sLogFileName);
       }
 
-      StreamWriter StreamWriter1 = new StreamWriter(sCurrentDirectory + @"\" + sLogFileName, true);
-      StreamWriter1.WriteLine("Selected Card: " + SelectedIP);
-      StreamWriter1.WriteLine("Host Name: " + hostName);
-      StreamWriter1.Close();
+      StreamWriter logWriter = new StreamWriter(sCurrentDirectory + @"\" + sLogFileName, true);
+      logWriter.WriteLine("Selected Card: " + SelectedIP);
+      logWriter.WriteLine("Host Name: " + hostName);
+      logWriter.Close();
 
       // After OnStart returns, the socket is reachable only through the listener's and the
       // announcer's closures.
-      Socket Socket1 = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+      Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
       EndPoint multicastEp = new IPEndPoint(multicastAddress, multicastPort);
       EndPoint localEp = new IPEndPoint(IPAddress.Any, multicastPort);
       Console.WriteLine(multicastEp.ToString());
       Console.WriteLine(localEp.ToString());
 
-      Socket1.Bind(localEp);
-      Socket1.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership,
+      socket.Bind(localEp);
+      socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership,
           new MulticastOption(multicastAddress, IPAddress.Any));
 
       // Listening for responding discovery of Client
-      Thread Thread1 = new Thread(() =>
+      Thread listenerThread = new Thread(() =>
       {
-        byte[] shutdown = Encoding.UTF8.GetBytes("");
-        string sRec = "";
-        sRec += @"HTTP/1.1 200 OK" + "\r\n";
-        sRec += @"CACHE-CONTROL: max-age=100" + "\r\n";
-        sRec += @"HOST: " + multicastEp + "\r\n";
-        sRec += @"ST: urn:schemas-upnp-org:device:rdcman:4" + "\r\n";
-        sRec += @"USN: uuid:AST3200.1.0::urn:schemas-upnp-org:device:rdcman:4" + "\r\n";
+        byte[] response = Encoding.UTF8.GetBytes("");
+        string sResponse = "";
+        sResponse += @"HTTP/1.1 200 OK" + "\r\n";
+        sResponse += @"CACHE-CONTROL: max-age=100" + "\r\n";
+        sResponse += @"HOST: " + multicastEp + "\r\n";
+        sResponse += @"ST: urn:schemas-upnp-org:device:rdcman:4" + "\r\n";
+        sResponse += @"USN: uuid:AST3200.1.0::urn:schemas-upnp-org:device:rdcman:4" + "\r\n";
 
-        sRec += @"SERVER: " + os.Platform + @"/" + os.Version.ToString() + @", UPnP/1.0 " + "\r\n";
-        sRec += @"DeviceId: uuid:AST3200.1.0" + "\r\n";
-        sRec += @"DeviceType: urn:schemas-upnp-org:device:rdcman:4" + "\r\n";
-        sRec += @"ServiceType:" + "\r\n";
-        sRec += @"ServiceVer:" + "\r\n";
+        sResponse += @"SERVER: " + os.Platform + @"/" + os.Version.ToString() + @", UPnP/1.0 " + "\r\n";
+        sResponse += @"DeviceId: uuid:AST3200.1.0" + "\r\n";
+        sResponse += @"DeviceType: urn:schemas-upnp-org:device:rdcman:4" + "\r\n";
+        sResponse += @"ServiceType:" + "\r\n";
+        sResponse += @"ServiceVer:" + "\r\n";
 
-        sRec += @"LOCATION: http://" + hostName + "/ssdp/manager.xml" + "\r\n";
+        sResponse += @"LOCATION: http://" + hostName + "/ssdp/manager.xml" + "\r\n";
 
-        sRec += "OS: " + os.Platform + @"/" + os.Version.ToString() + @", UPnP/1.0, Portable SDK for UPnP devices/1.6.20" + "\r\n";
-        sRec += @"EXT:" + "\r\n";
+        sResponse += "OS: " + os.Platform + @"/" + os.Version.ToString() + @", UPnP/1.0, Portable SDK for UPnP devices/1.6.20" + "\r\n";
+        sResponse += @"EXT:" + "\r\n";
 
-        sRec += "\r\n";          // OK hearder mark
+        sResponse += "\r\n";          // OK hearder mark
 
-        shutdown = Encoding.UTF8.GetBytes(sRec);
+        response = Encoding.UTF8.GetBytes(sResponse);
         // The response text is logged once per start, before listening begins.
-        StreamWriter1 = new StreamWriter(sCurrentDirectory + @"\" + sLogFileName, true);
-        StreamWriter1.WriteLine("SDP Response Message: " + sRec);
-        StreamWriter1.Close();
+        logWriter = new StreamWriter(sCurrentDirectory + @"\" + sLogFileName, true);
+        logWriter.WriteLine("SDP Response Message: " + sResponse);
+        logWriter.Close();
 
 
         int i = 0;
@@ -482,7 +482,7 @@ namespace JaltaLin
           byte[] data = new byte[8000];
           // ReceiveFrom blocks, so it runs on its own thread and OnStart can return to the service
           // control manager.
-          int receiveByteSize = Socket1.ReceiveFrom(data, ref localEp);
+          int receiveByteSize = socket.ReceiveFrom(data, ref localEp);
 
           //Get Receive Buffer
           string sX = System.Text.Encoding.UTF8.GetString(data);
@@ -493,17 +493,17 @@ namespace JaltaLin
           {
             if (!localEp.ToString().StartsWith("127.0.0.1:"))
             {
-              StreamWriter1 = new StreamWriter(sCurrentDirectory + @"\" + sLogFileName, true);
-              StreamWriter1.WriteLine(System.DateTime.Now.ToString("s"));
-              StreamWriter1.WriteLine("[RECV] Discover From IP: {0}", localEp.ToString());
-              StreamWriter1.WriteLine(System.DateTime.Now.ToString("s"));
-              StreamWriter1.WriteLine("[RECV] String :\r\n{0}\r\n", sReq);
+              logWriter = new StreamWriter(sCurrentDirectory + @"\" + sLogFileName, true);
+              logWriter.WriteLine(System.DateTime.Now.ToString("s"));
+              logWriter.WriteLine("[RECV] Discover From IP: {0}", localEp.ToString());
+              logWriter.WriteLine(System.DateTime.Now.ToString("s"));
+              logWriter.WriteLine("[RECV] String :\r\n{0}\r\n", sReq);
 
-              StreamWriter1.WriteLine(System.DateTime.Now.ToString("s"));
-              StreamWriter1.WriteLine("[SEND] Response To Unicast IP: {0}", localEp.ToString());
-              int sentBytes = Socket1.SendTo(shutdown, 0, shutdown.Length, SocketFlags.None, localEp);
-              StreamWriter1.WriteLine("[SEND] Response String:\r\n{0}\r\n", System.Text.Encoding.UTF8.GetString(shutdown));
-              StreamWriter1.Close();
+              logWriter.WriteLine(System.DateTime.Now.ToString("s"));
+              logWriter.WriteLine("[SEND] Response To Unicast IP: {0}", localEp.ToString());
+              int sentBytes = socket.SendTo(response, 0, response.Length, SocketFlags.None, localEp);
+              logWriter.WriteLine("[SEND] Response String:\r\n{0}\r\n", System.Text.Encoding.UTF8.GetString(response));
+              logWriter.Close();
             }
           }
 
@@ -515,35 +515,35 @@ namespace JaltaLin
         }
       });
       // Sending Upnp device to multicast Address
-      Thread Thread2 = new Thread(() =>
+      Thread announcerThread = new Thread(() =>
       {
-        byte[] shutdown = Encoding.UTF8.GetBytes("");
-        string sRec = "";
-        sRec += @"NOTIFY * HTTP/1.1" + "\r\n";
-        sRec += @"HOST: " + multicastEp + "\r\n";
-        sRec += @"CACHE-CONTROL: max-age=100" + "\r\n";
-        sRec += @"NT: urn:schemas-upnp-org:device:rdcman:4" + "\r\n";
-        sRec += @"NTS: ssdp:alive" + "\r\n";
-        sRec += @"USN: uuid:AST3200.1.0::urn:schemas-upnp-org:device:rdcman:4" + "\r\n";
+        byte[] notify = Encoding.UTF8.GetBytes("");
+        string sNotify = "";
+        sNotify += @"NOTIFY * HTTP/1.1" + "\r\n";
+        sNotify += @"HOST: " + multicastEp + "\r\n";
+        sNotify += @"CACHE-CONTROL: max-age=100" + "\r\n";
+        sNotify += @"NT: urn:schemas-upnp-org:device:rdcman:4" + "\r\n";
+        sNotify += @"NTS: ssdp:alive" + "\r\n";
+        sNotify += @"USN: uuid:AST3200.1.0::urn:schemas-upnp-org:device:rdcman:4" + "\r\n";
 
-        sRec += @"SERVER: " + os.Platform + @"/" + os.Version.ToString() + @", UPnP/1.0 " + "\r\n";
-        sRec += @"DeviceId: uuid:AST3200.1.0" + "\r\n";
-        sRec += @"DeviceType: urn:schemas-upnp-org:device:rdcman:4" + "\r\n";
-        sRec += @"ServiceType:" + "\r\n";
-        sRec += @"ServiceVer:" + "\r\n";
+        sNotify += @"SERVER: " + os.Platform + @"/" + os.Version.ToString() + @", UPnP/1.0 " + "\r\n";
+        sNotify += @"DeviceId: uuid:AST3200.1.0" + "\r\n";
+        sNotify += @"DeviceType: urn:schemas-upnp-org:device:rdcman:4" + "\r\n";
+        sNotify += @"ServiceType:" + "\r\n";
+        sNotify += @"ServiceVer:" + "\r\n";
 
-        sRec += @"LOCATION: http://" + hostName + "/ssdp/manager.xml" + "\r\n";
+        sNotify += @"LOCATION: http://" + hostName + "/ssdp/manager.xml" + "\r\n";
 
-        sRec += "OS: " + os.Platform + @"/" + os.Version.ToString() + @", UPnP/1.0, Portable SDK for UPnP devices/1.6.20" + "\r\n";
+        sNotify += "OS: " + os.Platform + @"/" + os.Version.ToString() + @", UPnP/1.0, Portable SDK for UPnP devices/1.6.20" + "\r\n";
 
-        sRec += "\r\n";          // OK hearder mark
+        sNotify += "\r\n";          // OK hearder mark
 
-        shutdown = Encoding.UTF8.GetBytes(sRec);
+        notify = Encoding.UTF8.GetBytes(sNotify);
 
         int i = 0;
         while (true)
         {
-          int sendBytes = Socket1.SendTo(shutdown, 0, shutdown.Length, SocketFlags.None, multicastEp);
+          int sendBytes = socket.SendTo(notify, 0, notify.Length, SocketFlags.None, multicastEp);
           if (i == int.MaxValue)
           {
             i = -1;
@@ -554,10 +554,10 @@ namespace JaltaLin
       });
 
       // Background threads, so that they do not keep the process alive once the host is done.
-      Thread1.IsBackground = true;
-      Thread2.IsBackground = true;
-      Thread1.Start();
-      Thread2.Start();
+      listenerThread.IsBackground = true;
+      announcerThread.IsBackground = true;
+      listenerThread.Start();
+      announcerThread.Start();
       timer1.Interval = 60000;
       timer1.Start();
     }
