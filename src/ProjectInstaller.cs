@@ -1,7 +1,5 @@
 using System;
 using System.Configuration.Install;
-using System.Runtime.CompilerServices;
-using System.ServiceProcess;
 using System.ComponentModel;
 using System.Diagnostics;
 

@@ -1,17 +1,13 @@
 using System;
-using System.Collections.Generic;
-using System.ComponentModel;
 using System.Text;
 using System.ServiceProcess;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Net.NetworkInformation;
 using System.IO;
 using NetFwTypeLib;
 using Microsoft.Win32;
 using System.Threading;
-using Timer = System.Windows.Forms.Timer;
 
 namespace JaltaLin
 {
@@ -163,8 +159,7 @@ namespace JaltaLin
       // Registry.GetValue returns the "" default when the value is missing, and null when the key
       // itself is missing.
       string SelectedIP = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\TordavoSmartClientSelectedNetworkCard", "SelectedHost", "");
-      string hostName = string.Empty;
-      hostName = GetIPv4Address();
+      string hostName = GetIPv4Address();
       if (hostName == string.Empty)
       {
         hostName = Dns.GetHostName();
@@ -179,9 +174,8 @@ namespace JaltaLin
       StreamWriter logWriter = null;
 
       // Delete Log File
-      bool sFilesExists = File.Exists(sCurrentDirectory + @"\" + sLogFileName);
       // The log is deleted on each run, so it only covers the current run.
-      if (sFilesExists)
+      if (File.Exists(sCurrentDirectory + @"\" + sLogFileName))
       {
         File.Delete(sCurrentDirectory + @"\" + sLogFileName);
       }
@@ -200,7 +194,6 @@ namespace JaltaLin
         new Thread(() =>
         {
           // Listening for responding discovery of Client
-          byte[] response = Encoding.UTF8.GetBytes("");
           string sResponse = "";
           sResponse += @"HTTP/1.1 200 OK" + "\r\n";
           sResponse += @"CACHE-CONTROL: max-age=100" + "\r\n";
@@ -223,7 +216,7 @@ namespace JaltaLin
           sResponse += "\r\n";          // OK hearder mark
 
           // The response never changes, so it is built once, outside the receive loop.
-          response = Encoding.UTF8.GetBytes(sResponse);
+          byte[] response = Encoding.UTF8.GetBytes(sResponse);
           int i = 0;
           while (true)
           {
@@ -240,8 +233,7 @@ namespace JaltaLin
             // packet on, localEp is the reply target, not the bind endpoint.
             socket.ReceiveFrom(data, ref localEp);
 
-            string sX = System.Text.Encoding.UTF8.GetString(data);
-            string sReq = sX.TrimEnd('\0');
+            string sReq = System.Text.Encoding.UTF8.GetString(data).TrimEnd('\0');
 
             // Both substrings must appear anywhere in the text, in any case. This service's own
             // NOTIFY carries "device:rdcman" but "ssdp:alive", not "ssdp:discover", so looped-back
@@ -261,7 +253,7 @@ namespace JaltaLin
                 logWriter.WriteLine("[SEND] Response To Unicast IP: {0}", localEp.ToString());
                 // The reply goes unicast to the requester from the bound socket, so its source
                 // port is the multicast port.
-                int sentBytes = socket.SendTo(response, 0, response.Length, SocketFlags.None, localEp);
+                socket.SendTo(response, 0, response.Length, SocketFlags.None, localEp);
                 logWriter.WriteLine("[SEND] Response String:\r\n{0}\r\n", System.Text.Encoding.UTF8.GetString(response));
                 logWriter.Close();
               }
@@ -278,7 +270,6 @@ namespace JaltaLin
         }).Start();
 
         // Sending Upnp device to multicast Address
-        byte[] notify = Encoding.UTF8.GetBytes("");
         string sNotify = "";
         sNotify += @"NOTIFY * HTTP/1.1" + "\r\n";
         sNotify += @"HOST: " + multicastEp + "\r\n";
@@ -299,17 +290,11 @@ namespace JaltaLin
 
         sNotify += "\r\n";          // OK hearder mark
 
-        notify = Encoding.UTF8.GetBytes(sNotify);
-        int n = 0;
+        byte[] notify = Encoding.UTF8.GetBytes(sNotify);
         while (true)
         {
-          int sentBytes = socket.SendTo(notify, 0, notify.Length, SocketFlags.None, multicastEp);
+          socket.SendTo(notify, 0, notify.Length, SocketFlags.None, multicastEp);
 
-          if (n == int.MaxValue)
-          {
-            n = -1;
-          }
-          n++;
           // The predicate is never true, so this always waits the full 10000 ms. That gives ten
           // announcements within each max-age=100 window.
           SpinWait.SpinUntil(() => false, 10000);
@@ -327,7 +312,7 @@ namespace JaltaLin
 
       foreach (IPAddress ip in Dns.GetHostAddresses(Dns.GetHostName()))
       {
-        if (ip.AddressFamily.ToString() == "InterNetwork")
+        if (ip.AddressFamily == AddressFamily.InterNetwork)
         {
           output = ip.ToString();
           break;
@@ -344,8 +329,7 @@ namespace JaltaLin
     private static string[] GetAllIPv4Address()
     {
       int i = 0;
-      string output = Dns.GetHostName();
-      IPHostEntry hostinfo = Dns.GetHostEntry(output);
+      IPHostEntry hostinfo = Dns.GetHostEntry(Dns.GetHostName());
       string[] sHosts = new string[hostinfo.AddressList.Length];
       foreach (IPAddress ip in hostinfo.AddressList)
       {
@@ -422,8 +406,7 @@ namespace JaltaLin
       string sLogFileName = "JaltaLin.log";
 
       // Delete Log File
-      bool sFilesExists = File.Exists(sCurrentDirectory + @"\" + sLogFileName);
-      if (sFilesExists)
+      if (File.Exists(sCurrentDirectory + @"\" + sLogFileName))
       {
         File.Delete(sCurrentDirectory + @"\" + sLogFileName);
       }
@@ -448,7 +431,6 @@ namespace JaltaLin
       // Listening for responding discovery of Client
       Thread listenerThread = new Thread(() =>
       {
-        byte[] response = Encoding.UTF8.GetBytes("");
         string sResponse = "";
         sResponse += @"HTTP/1.1 200 OK" + "\r\n";
         sResponse += @"CACHE-CONTROL: max-age=100" + "\r\n";
@@ -469,24 +451,22 @@ namespace JaltaLin
 
         sResponse += "\r\n";          // OK hearder mark
 
-        response = Encoding.UTF8.GetBytes(sResponse);
+        byte[] response = Encoding.UTF8.GetBytes(sResponse);
         // The response text is logged once per start, before listening begins.
         logWriter = new StreamWriter(sCurrentDirectory + @"\" + sLogFileName, true);
         logWriter.WriteLine("SDP Response Message: " + sResponse);
         logWriter.Close();
 
 
-        int i = 0;
         while (true)
         {
           byte[] data = new byte[8000];
           // ReceiveFrom blocks, so it runs on its own thread and OnStart can return to the service
           // control manager.
-          int receiveByteSize = socket.ReceiveFrom(data, ref localEp);
+          socket.ReceiveFrom(data, ref localEp);
 
           //Get Receive Buffer
-          string sX = System.Text.Encoding.UTF8.GetString(data);
-          string sReq = sX.TrimEnd('\0');
+          string sReq = System.Text.Encoding.UTF8.GetString(data).TrimEnd('\0');
 
           if ((sReq.IndexOf("ssdp:discover", StringComparison.OrdinalIgnoreCase) >= 0) &&
           (sReq.IndexOf("device:rdcman", StringComparison.OrdinalIgnoreCase) >= 0))
@@ -501,23 +481,16 @@ namespace JaltaLin
 
               logWriter.WriteLine(System.DateTime.Now.ToString("s"));
               logWriter.WriteLine("[SEND] Response To Unicast IP: {0}", localEp.ToString());
-              int sentBytes = socket.SendTo(response, 0, response.Length, SocketFlags.None, localEp);
+              socket.SendTo(response, 0, response.Length, SocketFlags.None, localEp);
               logWriter.WriteLine("[SEND] Response String:\r\n{0}\r\n", System.Text.Encoding.UTF8.GetString(response));
               logWriter.Close();
             }
           }
-
-          if (i == int.MaxValue)
-          {
-            i = -1;
-          }
-          i++;
         }
       });
       // Sending Upnp device to multicast Address
       Thread announcerThread = new Thread(() =>
       {
-        byte[] notify = Encoding.UTF8.GetBytes("");
         string sNotify = "";
         sNotify += @"NOTIFY * HTTP/1.1" + "\r\n";
         sNotify += @"HOST: " + multicastEp + "\r\n";
@@ -538,17 +511,11 @@ namespace JaltaLin
 
         sNotify += "\r\n";          // OK hearder mark
 
-        notify = Encoding.UTF8.GetBytes(sNotify);
+        byte[] notify = Encoding.UTF8.GetBytes(sNotify);
 
-        int i = 0;
         while (true)
         {
-          int sendBytes = socket.SendTo(notify, 0, notify.Length, SocketFlags.None, multicastEp);
-          if (i == int.MaxValue)
-          {
-            i = -1;
-          }
-          i++;
+          socket.SendTo(notify, 0, notify.Length, SocketFlags.None, multicastEp);
           SpinWait.SpinUntil(() => false, 10000);
         }
       });
